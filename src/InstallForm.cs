@@ -16,7 +16,7 @@ namespace MelvoTia;
 /// <summary>
 /// Мастер установки лаунчера: встроенный zip в рантайме, путь установки C:\Games\…, параметры в реестре.
 /// </summary>
-internal sealed class InstallForm : Form
+internal sealed partial class InstallForm : Form
 {
     private const string DefaultDescription = "Выберите папку для установки игрового центра и папки игры.";
     private const string EmbeddedZipResourceName = "launcher.payload.zip";
