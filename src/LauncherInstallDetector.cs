@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Microsoft.Win32;
 
@@ -27,7 +28,7 @@ internal static class LauncherInstallDetector
             gameRoot = key?.GetValue("GameRoot") as string;
 
         var installRoot = string.IsNullOrWhiteSpace(gameRoot) ? null : gameRoot!.TrimEnd('\\', '/');
-        foreach (var _ in gameSubfolder.Split(new[] { '\\', '/' }, System.StringSplitOptions.RemoveEmptyEntries))
+        foreach (var _ in gameSubfolder.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
             installRoot = string.IsNullOrEmpty(installRoot) ? null : Path.GetDirectoryName(installRoot);
 
         foreach (var folder in new[] { installRoot, Path.Combine("C:\\Games", productFolder) })

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -40,7 +41,7 @@ internal sealed class SetupMessageDialog : Form
             Bounds = new Rectangle(left, 20, TextWidth, textSize.Height + 4)
         });
 
-        var top = 20 + System.Math.Max(32, textSize.Height + 4) + 20;
+        var top = 20 + Math.Max(32, textSize.Height + 4) + 20;
         ClientSize = new Size(left + TextWidth + 20, top + 34 + 20);
         var right = ClientSize.Width - 20;
         for (var i = buttons.Length - 1; i >= 0; i--)

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 using System.Text;
 
 namespace Zenrivex.Diagnostics;
@@ -44,7 +45,7 @@ internal sealed class ApplicationRunningException : Exception
 
 internal sealed class HttpFailureException : Exception
 {
-    public HttpFailureException(System.Net.Http.HttpResponseMessage response, string url)
+    public HttpFailureException(HttpResponseMessage response, string url)
         : base($"Сервер ответил {(int)response.StatusCode} {response.ReasonPhrase} на запрос {url}.")
     {
     }
