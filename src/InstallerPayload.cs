@@ -10,7 +10,7 @@ namespace MelvoTia;
 /// <summary>Downloading, checking and extracting the launcher archive.</summary>
 internal static class InstallerPayload
 {
-    private const string LauncherExeName = "SkyZenrivex.exe";
+    internal const string LauncherExeName = "SkyZenrivex.exe";
     private const int MaxRedirects = 10;
 
     /// <summary>

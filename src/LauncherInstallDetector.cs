@@ -6,8 +6,6 @@ namespace MelvoTia;
 
 internal static class LauncherInstallDetector
 {
-    private const string LauncherExeName = "SkyZenrivex.exe";
-
     /// <summary>
     /// The SkyZenrivex.exe of an earlier install, or null. It is looked for in the install root
     /// behind the GameRoot value that the setup writes (GameRoot less the game subfolder), then in
@@ -34,7 +32,7 @@ internal static class LauncherInstallDetector
         foreach (var folder in new[] { installRoot, Path.Combine("C:\\Games", productFolder) })
         {
             if (string.IsNullOrEmpty(folder)) continue;
-            var exe = Path.Combine(folder, LauncherExeName);
+            var exe = Path.Combine(folder, InstallerPayload.LauncherExeName);
             if (File.Exists(exe)) return exe;
         }
 

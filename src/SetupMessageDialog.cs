@@ -15,7 +15,7 @@ internal sealed class SetupMessageDialog : Form
 {
     private const int TextWidth = 420;
 
-    private SetupMessageDialog(string title, string text, Icon? icon, params (string Text, DialogResult Result)[] buttons)
+    private SetupMessageDialog(string title, string text, Icon icon, params (string Text, DialogResult Result)[] buttons)
     {
         Text = title;
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -26,13 +26,8 @@ internal sealed class SetupMessageDialog : Form
         BackColor = SetupTheme.BgDeep;
         Font = new Font("Segoe UI", 9.75F, FontStyle.Regular, GraphicsUnit.Point);
 
-        var left = 20;
-        if (icon != null)
-        {
-            Controls.Add(new PictureBox { Image = icon.ToBitmap(), Bounds = new Rectangle(20, 20, 32, 32) });
-            left = 68;
-        }
-
+        const int left = 68;
+        Controls.Add(new PictureBox { Image = icon.ToBitmap(), Bounds = new Rectangle(20, 20, 32, 32) });
         var textSize = TextRenderer.MeasureText(text, Font, new Size(TextWidth, 0), TextFormatFlags.WordBreak);
         Controls.Add(new Label
         {

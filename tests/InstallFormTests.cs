@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -60,17 +61,10 @@ public sealed class InstallFormTests : SetupTestBase
     public void Install_Download_FollowsRedirectAndConfiguresLauncher()
     {
         var zip = Zip("Launcher/SkyZenrivex.exe", "Launcher/data/readme.txt");
-        using var server = new TestServer(zip);
-        File.WriteAllText(ConfigPath, $"{{\"launcher_zip_url\": \"{server.Url}r/launcher.zip\", " +
-                                      $"\"launcher_zip_sha256\": \" {Sha256(zip).ToUpperInvariant()} \"}}");
         File.Delete(DesktopShortcut);
         File.Delete(StartMenuShortcut);
 
-        var dialogs = RunForm(form =>
-        {
-            WithoutEmbeddedArchive(form);
-            Install(form, Temp);
-        }, false);
+        var dialogs = RunDownload(zip, "r/launcher.zip", $" {Sha256(zip).ToUpperInvariant()} ", false);
 
         Assert.Contains("Установка завершена", Assert.Single(dialogs));
         var installRoot = Path.Combine(Temp, "Launcher");
@@ -89,16 +83,7 @@ public sealed class InstallFormTests : SetupTestBase
     public void Install_DownloadFailure_ReportsStageArchiveAndLog(string file, string hash, string stage, string reason)
     {
         var zip = Zip("SkyZenrivex.exe");
-        using var server = new TestServer(zip);
-        File.WriteAllText(ConfigPath, $"{{\"launcher_zip_url\": \"{server.Url}{file}\", " +
-                                      $"\"launcher_zip_sha256\": \"{(hash == "" ? Sha256(zip) : hash)}\"}}");
-        var dialogs = RunForm(form =>
-        {
-            WithoutEmbeddedArchive(form);
-            Install(form, Temp);
-        });
-
-        var message = Assert.Single(dialogs);
+        var message = Assert.Single(RunDownload(zip, file, hash == "" ? Sha256(zip) : hash));
         Assert.Contains("Этап: " + stage, message);
         Assert.Contains(reason, message);
         var archive = Regex.Match(message, @"Путь: (\S+launcher-setup-\w+\.zip)").Groups[1].Value;
@@ -163,5 +148,18 @@ public sealed class InstallFormTests : SetupTestBase
         Assert.True(area.Contains(bounds), $"{bounds} outside {area}");
         Assert.Equal(area.X + (area.Width - bounds.Width) / 2, bounds.Left);
         Assert.Equal((int)Math.Round((compact ? 36 : 42) * dpi / 96.0), buttonHeight);
+    }
+
+    /// <summary>Serves zip, points bootstrap-config.json at file on that server and installs into Temp from there.</summary>
+    private List<string> RunDownload(byte[] zip, string file, string hash, params bool[] answers)
+    {
+        using var server = new TestServer(zip);
+        File.WriteAllText(ConfigPath,
+            $"{{\"launcher_zip_url\": \"{server.Url}{file}\", \"launcher_zip_sha256\": \"{hash}\"}}");
+        return RunForm(form =>
+        {
+            WithoutEmbeddedArchive(form);
+            Install(form, Temp);
+        }, answers);
     }
 }
