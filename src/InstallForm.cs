@@ -475,7 +475,7 @@ internal sealed partial class InstallForm : Form
         {
             if (!SetupMessageDialog.AskYesNo(this, "Установка",
                     "На этом компьютере уже установлен игровой центр Zenrivex.\r\n\r\n" + existing + "\r\n\r\n" +
-                    $"Желаете установить ещё раз?"))
+                    "Желаете установить ещё раз?"))
             {
                 return;
             }
