@@ -264,14 +264,11 @@ internal sealed partial class InstallForm : Form
         _startMenuShortcut.Text = "Ярлык в меню Пуск";
         _startMenuShortcut.Checked = true;
 
-        var checkboxRow1 = CreateCheckboxRow(_desktopShortcut);
-        var checkboxRow2 = CreateCheckboxRow(_startMenuShortcut);
-
         _layout.Controls.Add(_headerPanel, 0, 0);
         _layout.Controls.Add(_sectionLabel, 0, 1);
         _layout.Controls.Add(_pathHost, 0, 2);
-        _layout.Controls.Add(checkboxRow1, 0, 3);
-        _layout.Controls.Add(checkboxRow2, 0, 4);
+        _layout.Controls.Add(CreateCheckboxRow(_desktopShortcut), 0, 3);
+        _layout.Controls.Add(CreateCheckboxRow(_startMenuShortcut), 0, 4);
         _contentCard.Controls.Add(_layout);
 
         _shell.Controls.Add(_contentCard);
@@ -761,8 +758,7 @@ internal sealed partial class InstallForm : Form
 
     private async Task WriteEmbeddedZipToFileAsync(string tempZipPath)
     {
-        var asm = Assembly.GetExecutingAssembly();
-        using var input = asm.GetManifestResourceStream(EmbeddedZipResourceName)
+        using var input = Assembly.GetExecutingAssembly().GetManifestResourceStream(EmbeddedZipResourceName)
                           ?? throw new InvalidOperationException("Встроенный архив лаунчера недоступен.");
         using var output = new FileStream(tempZipPath, FileMode.CreateNew, FileAccess.Write,
             FileShare.None, 128 * 1024, useAsync: true);
