@@ -57,7 +57,7 @@ public abstract class SetupTestBase : IDisposable
     private protected static void Install(InstallForm form, string path)
     {
         Find<SetupPathTextBox>(form).Text = path;
-        ((Button)form.AcceptButton).PerformClick();
+        form.AcceptButton.PerformClick();
     }
 
     /// <summary>Makes the opened window take the download path, as a setup built without the embedded archive does.</summary>
