@@ -12,7 +12,7 @@ using Xunit;
 
 namespace ZenrivexSetup.Tests;
 
-/// <summary>The setup's jobs, through the window. The test build carries the stand-in payload (stubs/build.sh).</summary>
+/// <summary>What the setup does for a user, through the window. The test build carries the stand-in payload (stubs/build.sh).</summary>
 public sealed class InstallFormTests : SetupTestBase
 {
     private static readonly string DesktopShortcut = Path.Combine(

@@ -9,7 +9,7 @@ using Zenrivex.Diagnostics;
 
 namespace ZenrivexSetup.Tests;
 
-/// <summary>The rules that the jobs rest on: config, archive paths, downloads and diagnostics.</summary>
+/// <summary>The rules that the install rests on: config, archive paths, downloads and diagnostics.</summary>
 public sealed class RuleTests : SetupTestBase
 {
     private static readonly string GoodHash = new('a', 64);
